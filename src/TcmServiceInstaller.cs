@@ -164,7 +164,7 @@ namespace ClassLibrary
             {
                 try
                 {
-                    process.StartInfo.FileName = "\"" + serviceDir + fileName + "\"";
+                    process.StartInfo.FileName = serviceDir + fileName;
                     process.StartInfo.CreateNoWindow = false;
                     process.StartInfo.Arguments = cmd;
                     process.StartInfo.UseShellExecute = false;
