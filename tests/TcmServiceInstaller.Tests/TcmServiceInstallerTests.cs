@@ -6,7 +6,7 @@ using System.Linq;
 using System.Windows.Forms;
 using Xunit;
 
-namespace TcmServiceInstaller.Tests
+namespace ClassLibrary.Tests
 {
     // Drives the installer as stubs/InstallHost does. The tests share one class, so they run one at a
     // time: each points TMPDIR at its own folder, where the stand-in tcmservice.exe logs.
@@ -41,9 +41,9 @@ namespace TcmServiceInstaller.Tests
             File.WriteAllBytes(path, content);
         }
 
-        private ClassLibrary.TcmServiceInstaller Create(string tempFolder = null)
+        private TcmServiceInstaller Create(string tempFolder = null)
         {
-            var installer = new ClassLibrary.TcmServiceInstaller { Context = new InstallContext() };
+            TcmServiceInstaller installer = new TcmServiceInstaller { Context = new InstallContext() };
             installer.Context.Parameters["TargetDir"] = _target;
             installer.Context.Parameters["TempFolder"] = tempFolder ?? _tempFolder;
             return installer;
@@ -51,8 +51,8 @@ namespace TcmServiceInstaller.Tests
 
         private void InstallAndCommit()
         {
-            var installer = Create();
-            var state = new Hashtable();
+            TcmServiceInstaller installer = Create();
+            Hashtable state = new Hashtable();
             installer.Install(state);
             installer.Commit(state);
         }
@@ -63,7 +63,10 @@ namespace TcmServiceInstaller.Tests
             return File.Exists(log) ? File.ReadAllLines(log) : new string[0];
         }
 
-        private string Line(string cmd, string dir) => cmd + " " + _target + dir + @"\tcmservice.exe";
+        private string Line(string cmd, string dir)
+        {
+            return cmd + " " + _target + dir + @"\tcmservice.exe";
+        }
 
         [Fact]
         public void FreshInstallCopiesAndRegistersInInstallAndCommit()
@@ -135,7 +138,7 @@ namespace TcmServiceInstaller.Tests
         {
             Environment.SetEnvironmentVariable("DEBUG_MSI", debugMsi);
             bool shown = false;
-            using (var timer = new Timer { Interval = 500 })
+            using (Timer timer = new Timer { Interval = 500 })
             {
                 timer.Tick += (s, e) =>
                 {
@@ -145,7 +148,7 @@ namespace TcmServiceInstaller.Tests
                     box?.Close();
                 };
                 timer.Start();
-                new ClassLibrary.TcmServiceInstaller().Dispose();
+                new TcmServiceInstaller().Dispose();
             }
 
             Assert.Equal(expected, shown);
