@@ -132,6 +132,8 @@ namespace ClassLibrary
                     }
                     catch (Exception)
                     {
+                        // the last try passes its failure on, so a file that stays is not taken as deleted
+                        if (i == 14) throw;
                     }
                 }
             }
