@@ -56,12 +56,12 @@ namespace ClassLibrary
             // Paths are built by plain concatenation, so TargetDir must end with a separator. For
             // example, "C:\App\" + "TCMService91\" + "tcmservice.exe".
             string serviceDir = Context.Parameters["TargetDir"] + _dirName;
-            string serviceDir2 = Context.Parameters["TargetDir"] + @"TCMService\";
+            string oldServiceDir = Context.Parameters["TargetDir"] + @"TCMService\";
             // TCMService 9.1 is a migration of old service or refresh of existing one
-            if ( File.Exists(serviceDir2 + _fileName) )
+            if ( File.Exists(oldServiceDir + _fileName) )
             {
                 // TCMService 9.1 is migration case
-                InstallService(false, serviceDir2, _fileName);
+                InstallService(false, oldServiceDir, _fileName);
             }
             
             // uninstall existing service first
